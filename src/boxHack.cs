@@ -145,9 +145,11 @@ class gui : Form
 
       private void start_dl_Click(System.Object sender, System.EventArgs e)
       {
-        // Blocking probe on the UI thread; on failure it calls Application.Exit, but this handler
-        // still goes on to start the download.
-        downloader.isAllowed();
+        // Blocking probe on the UI thread; on failure it calls Application.Exit and no download starts.
+        if (!downloader.isAllowed())
+        {
+          return;
+        }
         // Disabled until completion, cancellation or an early failure in DownloadClip turns it
         // back on, so only one download runs through the shared WebClient.
         start_dl.Enabled = false;
@@ -204,7 +206,7 @@ class downloader
       {
         // Group 1 is the host, group 2 the clip code; with no anchor the pattern can match
         // anywhere in the text. The dots are unescaped, so they match any character.
-        rgUrl = new Regex(@".*(vbox7.com|zazz.bg)/play:([a-z0-9]+)");
+        rgUrl = new Regex(@".*(vbox7.com|zazz.bg)/play:([a-z0-9]{2,})");
         
         dlClip = new WebClient();
         dlClip.DownloadProgressChanged += new DownloadProgressChangedEventHandler(dlClip_DownloadProgressChanged);
@@ -255,9 +257,14 @@ class downloader
         {
           gui.prgStatus_lb.Text = "Клипчето е локализирано...";
 
-          // getClipLocation reports failure only through the status label, so the save dialog
-          // still opens afterward.
-          getClipLocation();
+          // Every clip is probed from the first storage server on; when none holds it, the status
+          // tells so and no save dialog opens.
+          counter = 0;
+          if (!getClipLocation())
+          {
+            gui.start_dl.Enabled = true;
+            return;
+          }
           
           if (saveDownloadFile())
           {
@@ -297,18 +304,20 @@ class downloader
         return false;
       }
       
-      public static void isAllowed()
+      public static bool isAllowed()
       {       
         try
         {
             HttpWebRequest zReq = (HttpWebRequest)WebRequest.Create("http://www.google.com");
             HttpWebResponse zResp = (HttpWebResponse)zReq.GetResponse();
             zResp.Close();
+            return true;
         }
         catch
         {
             MessageBox.Show("Не мога да осъществя връзка с интернет.\nПроверете настройките на firewall и/или Интернет връзката си.", "Фатална грешка:");
             Application.Exit();
+            return false;
         }
 
       }
@@ -331,7 +340,7 @@ class downloader
           dlClip.DownloadFileAsync(dlUrl, savePath);
       }
 
-      public void getClipLocation()
+      public bool getClipLocation()
       {
           gui.prgStatus_lb.Text = "Определяне на местоположението на клипчето...";
 
@@ -341,11 +350,11 @@ class downloader
           // retries by recursion, so the number of servers bounds the depth.
           clipRequest = (HttpWebRequest)WebRequest.Create(storages[counter] + this.flvPath);
           clipResponse = (HttpWebResponse)clipRequest.GetResponse();
-          // dlUrl is set only when the probe succeeds; if every server fails it keeps the previous
-          // clip's address, or stays null on a first attempt.
+          // dlUrl is set only when the probe succeeds.
           dlUrl = new Uri(storages[counter] + this.flvPath);
           clipResponse.Close();
           gui.prgStatus_lb.Text = "Местоположението определено...";
+          return true;
           }
           catch (System.Net.WebException) 
           {
@@ -355,15 +364,12 @@ class downloader
             // too.
             if (counter < 2)
             {
-            getClipLocation();
+            return getClipLocation();
             }
             else
             {
-            // Reset so the next clip starts probing from the first server again. On success
-            // counter is left as is, so a later clip starts from the server that last answered.
-            counter = 0;
             gui.prgStatus_lb.Text = "Клипчето не може да бъде свалено!";
-            return;
+            return false;
             }
           }
       }
@@ -376,8 +382,7 @@ class downloader
           {    
               // Split on a regex with capture groups returns the captured groups between the
               // pieces, so index 2 holds the clip code from the second group. The first two
-              // characters become a folder: code "ab12cd" gives "ab/ab12cd.flv". A code shorter
-              // than two characters makes Substring throw.
+              // characters become a folder: code "ab12cd" gives "ab/ab12cd.flv".
               this.flvPath = rgUrl.Split(fullUrl)[2].Substring(0, 2)+"/"+rgUrl.Split(fullUrl)[2].ToString()+".flv";
               return true;
           }
