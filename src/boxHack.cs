@@ -217,11 +217,15 @@ class downloader
       {
         gui.start_dl.Enabled = true;
           
-        // A cancelled download leaves a partial file at savePath, so the user is offered to delete
-        // it.
-        if (e.Cancelled == true)
+        // A cancelled or failed download leaves a partial file at savePath, so the user is offered
+        // to delete it.
+        if (e.Cancelled == true || e.Error != null)
         {
-          gui.prgStatus_lb.Text = "Свалянето беше спряно!";
+          gui.prgStatus_lb.Text = e.Cancelled ? "Свалянето беше спряно!" : "Свалянето беше неуспешно!";
+          if (!e.Cancelled)
+          {
+            MessageBox.Show(e.Error.Message, "Грешка:");
+          }
           
           if (MessageBox.Show("Клипчето не беше свалено напълно, възможно е да е повредено,\nДа го изтрия ли?", "Премахване на...", MessageBoxButtons.YesNo) == DialogResult.Yes)
           {

@@ -165,6 +165,25 @@ public class DownloaderTests : IDisposable
         Assert.True(gui.start_dl.Enabled);
     }
 
+    [Fact]
+    public void ReportsAFailedDownloadAndDeletesTheFile()
+    {
+        // The clip is gone from the server between the probe and the download.
+        string clip = Clip("media04.vbox7.com", "ab12cd", 1000), saved = Path.Combine(dir, "failed.flv");
+        EventHandler remove = (sender, e) => { if (gui.prgStatus_lb.Text == "Местоположението определено...") File.Delete(clip); };
+        var said = Run(new[] { saved, "OK", "Yes" }, () =>
+        {
+            gui.prgStatus_lb.TextChanged += remove;
+            Download("http://www.zazz.bg/play:ab12cd");
+        });
+        Assert.Equal(3, said.Count);
+        Assert.StartsWith("Грешка: ", said[1]);
+        Assert.StartsWith("Премахване на... ", said[2]);
+        Assert.Equal("Свалянето беше неуспешно!", gui.prgStatus_lb.Text);
+        Assert.False(File.Exists(saved));
+        Assert.True(gui.start_dl.Enabled);
+    }
+
     [Theory]
     [InlineData("http://example.com/x")]
     [InlineData("http://www.zazz.bg/play:a")]
