@@ -364,9 +364,7 @@ class downloader
           {
             counter++;
 
-            // The limit 2 matches the length of storages; adding a server needs this bound changed
-            // too.
-            if (counter < 2)
+            if (counter < storages.Length)
             {
             return getClipLocation();
             }
