@@ -154,7 +154,7 @@ class gui : Form
         // back on, so only one download runs through the shared WebClient.
         start_dl.Enabled = false;
         prgStatus_lb.Text = "Свалянето започна...";
-        dl.DownloadClip(url_txt.Text.ToString());
+        dl.DownloadClip(url_txt.Text);
       }
 
       private void url_lb_Click(System.Object sender, System.EventArgs e)
@@ -219,7 +219,7 @@ class downloader
           
         // A cancelled or failed download leaves a partial file at savePath, so the user is offered
         // to delete it.
-        if (e.Cancelled == true || e.Error != null)
+        if (e.Cancelled || e.Error != null)
         {
           gui.prgStatus_lb.Text = e.Cancelled ? "Свалянето беше спряно!" : "Свалянето беше неуспешно!";
           if (!e.Cancelled)
@@ -252,7 +252,7 @@ class downloader
       {
           gui.prg_lb.Text = "Развитие: " + e.ProgressPercentage.ToString() + "%";
           // ProgressPercentage stays within 0–100, matching the bar's Minimum and Maximum.
-          gui.prgBar_dl.Value = Convert.ToInt32(e.ProgressPercentage); 
+          gui.prgBar_dl.Value = e.ProgressPercentage; 
       }
 
       public void DownloadClip(string url)
@@ -385,7 +385,7 @@ class downloader
               // Split on a regex with capture groups returns the captured groups between the
               // pieces, so index 2 holds the clip code from the second group. The first two
               // characters become a folder: code "ab12cd" gives "ab/ab12cd.flv".
-              this.flvPath = rgUrl.Split(fullUrl)[2].Substring(0, 2)+"/"+rgUrl.Split(fullUrl)[2].ToString()+".flv";
+              this.flvPath = rgUrl.Split(fullUrl)[2].Substring(0, 2)+"/"+rgUrl.Split(fullUrl)[2]+".flv";
               return true;
           }
           
